@@ -50,7 +50,7 @@ namespace Galdanix.ApplicationAudio
             var recorder = await Task.Run(async () =>
             {
                 return await new WasapiRecorderBuilder()
-                    .WithProcessLoopback(processId, ProcessLoopbackMode.Include)
+                    .WithProcessLoopback(processId, ProcessLoopbackMode.IncludeTargetProcessTree)
                     .WithFormat(format)
                     .WithBufferLength(50)
                     .WithMmcssThreadPriority("Audio")

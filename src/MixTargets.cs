@@ -28,7 +28,7 @@ namespace Galdanix.ApplicationAudio
 
             var candidates = new HashSet<uint>();
 
-            if (config.Mode == MixMode.Exclude)
+            if (config.Mode == MixMode.AllExcept)
             {
                 var excludedProcessIds = new HashSet<uint>();
                 foreach (var entry in tree.Entries)
