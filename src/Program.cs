@@ -42,9 +42,9 @@ internal static class Program
                 switch (command?.Cmd)
                 {
                     case "sessions":
+                        var window = WindowProcessId(command.WindowHandle);
                         var tree = ProcessTree.Capture();
                         var sessions = MixAccess.ListSessions();
-                        var window = WindowProcessId(command.WindowHandle);
                         Send(new SessionListStatus("sessions",
                             sessions.Select(session => MixAccess.Describe(session.ProcessId, tree, session)).ToArray(),
                             window is { } windowId
