@@ -30,9 +30,8 @@ internal sealed class AudioSessionManager
     {
         get
         {
-            var directory = Environment.GetEnvironmentVariable("APPLICATION_AUDIO_STANDIN") ?? ".";
             var sessions = new List<AudioSessionControl>();
-            foreach (var file in Directory.EnumerateFiles(directory, "*.wav"))
+            foreach (var file in Directory.EnumerateFiles(WasapiRecorderBuilder.Folder, "*.wav"))
             {
                 if (!uint.TryParse(Path.GetFileNameWithoutExtension(file), out var processId) ||
                     !Directory.Exists($"/proc/{processId}")) continue;

@@ -11,6 +11,11 @@ internal sealed class WasapiRecorderBuilder
     private uint processId;
     private WaveFormat? format;
 
+    /// <summary>
+    /// The folder of the applications' WAVs, which the session stand-in reads too.
+    /// </summary>
+    internal static string Folder => Environment.GetEnvironmentVariable("APPLICATION_AUDIO_STANDIN") ?? ".";
+
     public WasapiRecorderBuilder WithProcessLoopback(uint processId, ProcessLoopbackMode mode)
     {
         this.processId = processId;
@@ -29,8 +34,7 @@ internal sealed class WasapiRecorderBuilder
 
     public Task<WasapiRecorder> BuildAsync()
     {
-        var directory = Environment.GetEnvironmentVariable("APPLICATION_AUDIO_STANDIN") ?? ".";
-        var path = Path.Combine(directory, $"{processId}.wav");
+        var path = Path.Combine(Folder, $"{processId}.wav");
         using var reader = new WaveFileReader(path);
         if (!reader.WaveFormat.Equals(format)) throw new InvalidDataException($"{path} is not {format}");
         var data = new byte[reader.Length];
