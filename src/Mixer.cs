@@ -25,7 +25,8 @@ internal sealed class Mixer : IDisposable
     private readonly CancellationTokenSource stop = new();
     private readonly Thread thread;
     private readonly Task refreshLoop;
-    private MixConfig config;
+    // Captures nothing until the first config is applied.
+    private MixConfig config = new(MixMode.Only, new HashSet<string>(), null);
     private IReadOnlyDictionary<uint, string> targets = new Dictionary<uint, string>();
     private long catchUps, catchUpDroppedFrames, slowWrites, restarts, failedStarts;
     private double maxWriteMs;
@@ -33,9 +34,8 @@ internal sealed class Mixer : IDisposable
     /// <summary>
     /// targetsChanged hears of every change of the target set that the once-a-second refresh finds.
     /// </summary>
-    public Mixer(MixConfig config, Stream output, Action<IReadOnlyDictionary<uint, string>> targetsChanged)
+    public Mixer(Stream output, Action<IReadOnlyDictionary<uint, string>> targetsChanged)
     {
-        this.config = config;
         this.output = output;
         this.targetsChanged = targetsChanged;
         thread = new Thread(WriteLoop) { IsBackground = true, Name = "Mixer" };

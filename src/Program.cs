@@ -57,7 +57,7 @@ internal static class Program
                         var config = new MixConfig(mode,
                             new HashSet<string>(command.Names ?? [], StringComparer.OrdinalIgnoreCase),
                             WindowProcessId(command.WindowHandle));
-                        mixer ??= new Mixer(config, output, targets => Send(new TargetsStatus("targets", targets)));
+                        mixer ??= new Mixer(output, targets => Send(new TargetsStatus("targets", targets)));
                         var resolved = await mixer.ApplyAsync(config);
                         Send(new MixingStatus("mixing", true));
                         Send(new TargetsStatus("targets", resolved));

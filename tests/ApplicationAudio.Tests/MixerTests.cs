@@ -9,7 +9,7 @@ public sealed class MixerTests
     [Fact]
     public void SlowWritesAreCountedAndTheLoopCatchesUp()
     {
-        using var mixer = new Mixer(new MixConfig(MixMode.Only, NoNames, null), new SlowStream(), _ => { });
+        using var mixer = new Mixer(new SlowStream(), _ => { });
         Application.WaitUntil(() => mixer.Stats().CatchUps > 0);
 
         var stats = mixer.Stats();
@@ -22,7 +22,7 @@ public sealed class MixerTests
     public async Task AStoppedSourceIsRestartedAndAFailedStartTriedAgain()
     {
         using var window = new Application("tone-restart", 0.5f);
-        using var mixer = new Mixer(new MixConfig(MixMode.Only, NoNames, window.ProcessId), Stream.Null, _ => { });
+        using var mixer = new Mixer(Stream.Null, _ => { });
         Assert.Equal([window.ProcessId], (await mixer.ApplyAsync(new MixConfig(MixMode.Only, NoNames, window.ProcessId))).Keys);
         Assert.Single(mixer.Stats().Sources);
 
