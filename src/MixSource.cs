@@ -60,7 +60,16 @@ namespace Galdanix.ApplicationAudio
             // Handlers are attached in the constructor before StartRecording, so no early packet
             // or stop event is missed.
             var source = new MixSource(processId, exeName, recorder);
-            recorder.StartRecording();
+            try
+            {
+                recorder.StartRecording();
+            }
+            catch
+            {
+                recorder.Dispose();
+                throw;
+            }
+
             return source;
         }
 
