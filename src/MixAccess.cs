@@ -1,11 +1,6 @@
-using System.Text.Json;
-using System.Text.Json.Serialization;
 using System.Runtime.Versioning;
 using NAudio.CoreAudioApi;
 using NAudio.CoreAudioApi.Interfaces;
-using NAudio.Wave;
-using System.Runtime.CompilerServices;
-using System.Runtime.InteropServices.Marshalling;
 
 
 namespace Galdanix.ApplicationAudio;
