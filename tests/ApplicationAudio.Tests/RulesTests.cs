@@ -68,7 +68,8 @@ public sealed class RulesTests
         var buffer = new StereoJitterBuffer();
         buffer.Write(Level(14401), silent: false);
 
-        Assert.Equal((1, 14401 - 2400, 2400.0), (buffer.Overflows, buffer.DroppedFrames, buffer.BufferedFrames));
+        Assert.Equal((1, 14401 - StereoJitterBuffer.TargetFrames, StereoJitterBuffer.TargetFrames),
+            (buffer.Overflows, buffer.DroppedFrames, buffer.BufferedFrames));
     }
 
     [Fact]
